@@ -54,7 +54,7 @@ namespace AutoDialog
 			{
 				foreach (string sProcess in saProcesses)
 					foreach (Process process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(sProcess)))
-						if (process.MainWindowTitle.StartsWith("Security"))
+						if (("" + process.MainWindowTitle).StartsWith("Security"))
 							process.CloseMainWindow();
 				Thread.Sleep(1000);
 			}
