@@ -67,11 +67,17 @@ namespace WebEcs
 
 			if (File.Exists(WEB_ECS_STARTUP_SCRIPT))
 			{
-				GetStartupInformation();
+				try
+				{
+					GetStartupInformation();
+				}
 				// The startup script holds the login ID and password, so it is deleted as soon as
-				// it has been read. A second run then finds no script and stops before any site is
-				// contacted.
-				File.Delete(WEB_ECS_STARTUP_SCRIPT);
+				// it has been read, even when reading fails. A second run then finds no script and
+				// stops before any site is contacted.
+				finally
+				{
+					File.Delete(WEB_ECS_STARTUP_SCRIPT);
+				}
 			}
 			else
 			{
@@ -178,67 +184,72 @@ namespace WebEcs
 			XmlTextReader xmlReader = new XmlTextReader(WEB_ECS_STARTUP_SCRIPT);
 			// Without a resolver, no external DTDs or entities named in the script are fetched.
 			xmlReader.XmlResolver = null;
-			// This first Read moves past the XML declaration or root node before the loop starts.
-			xmlReader.Read();
-
-			while (xmlReader.Read())
+			try
 			{
-				if (xmlReader.IsStartElement())
+				// This first Read moves past the XML declaration or root node before the loop starts.
+				xmlReader.Read();
+
+				while (xmlReader.Read())
 				{
-					if (xmlReader.Name == LOGIN_NAME_XML_TAG)
+					if (xmlReader.IsStartElement())
 					{
-						// Read moves onto the element's text, and ReadString returns that text. A
-						// tag with no text yields an empty string.
-						xmlReader.Read();
-						sUserId = xmlReader.ReadString();
-					}
-					if (xmlReader.Name == PASSWORD_XML_TAG)
-					{
-						xmlReader.Read();
-						sPassword = xmlReader.ReadString();
-					}
-					if (xmlReader.Name == NEW_PASSWORD_XML_TAG)
-					{
-						xmlReader.Read();
-						sNewPassword = xmlReader.ReadString();
-					}
-					if (xmlReader.Name == RUN_MODE_XML_TAG)
-					{
-						xmlReader.Read();
-						sRunMode = xmlReader.ReadString();
-					}
-					if (xmlReader.Name == TRANSMIT_MODE_XML_TAG)
-					{
-						xmlReader.Read();
-						sTransmitMode = xmlReader.ReadString();
-					}
-					if (xmlReader.Name == FILE_DOWNLOAD_TYPE_TAG)
-					{
-						xmlReader.Read();
-						// Each file type tag adds an entry. Repeating a tag adds a duplicate.
-						alFileTypes.Add(xmlReader.ReadString());
-					}
-					if (xmlReader.Name == DOWNLOAD_FROM_XML_TAG)
-					{
-						xmlReader.Read();
-						sDownloadFrom = xmlReader.ReadString();
-					}
-					if (xmlReader.Name == DOWNLOAD_THRU_XML_TAG)
-					{
-						xmlReader.Read();
-						sDownloadThru = xmlReader.ReadString();
-					}
-					if (xmlReader.Name == IE_VERSION_XML_TAG)
-					{
-						xmlReader.Read();
-						// ReadContentAsInt throws on text that is not a number. The exception is
-						// not caught here, so it stops the constructor.
-						IeVersion = xmlReader.ReadContentAsInt();
+						if (xmlReader.Name == LOGIN_NAME_XML_TAG)
+						{
+							// Read moves onto the element's text, and ReadString returns that text. A
+							// tag with no text yields an empty string.
+							xmlReader.Read();
+							sUserId = xmlReader.ReadString();
+						}
+						if (xmlReader.Name == PASSWORD_XML_TAG)
+						{
+							xmlReader.Read();
+							sPassword = xmlReader.ReadString();
+						}
+						if (xmlReader.Name == NEW_PASSWORD_XML_TAG)
+						{
+							xmlReader.Read();
+							sNewPassword = xmlReader.ReadString();
+						}
+						if (xmlReader.Name == RUN_MODE_XML_TAG)
+						{
+							xmlReader.Read();
+							sRunMode = xmlReader.ReadString();
+						}
+						if (xmlReader.Name == TRANSMIT_MODE_XML_TAG)
+						{
+							xmlReader.Read();
+							sTransmitMode = xmlReader.ReadString();
+						}
+						if (xmlReader.Name == FILE_DOWNLOAD_TYPE_TAG)
+						{
+							xmlReader.Read();
+							// Each file type tag adds an entry. Repeating a tag adds a duplicate.
+							alFileTypes.Add(xmlReader.ReadString());
+						}
+						if (xmlReader.Name == DOWNLOAD_FROM_XML_TAG)
+						{
+							xmlReader.Read();
+							sDownloadFrom = xmlReader.ReadString();
+						}
+						if (xmlReader.Name == DOWNLOAD_THRU_XML_TAG)
+						{
+							xmlReader.Read();
+							sDownloadThru = xmlReader.ReadString();
+						}
+						if (xmlReader.Name == IE_VERSION_XML_TAG)
+						{
+							xmlReader.Read();
+							// ReadContentAsInt throws on text that is not a number. The exception is
+							// not caught here, so it stops the constructor.
+							IeVersion = xmlReader.ReadContentAsInt();
+						}
 					}
 				}
 			}
-
-			xmlReader.Close();
+			finally
+			{
+				xmlReader.Close();
+			}
 		}
 
 		//////////////////////////////////////////////////////////
@@ -400,11 +411,11 @@ namespace WebEcs
 		// download ECS remittance files
 		public bool DownloadRemittanceFiles()
 		{
-			// click on link to get remittance files
-			ieDriver.ClickLinkInFrame(webScript.sGetAFileFrameName, webScript.sGetAFileLinkName, true);
-
 			try
 			{
+				// click on link to get remittance files
+				ieDriver.ClickLinkInFrame(webScript.sGetAFileFrameName, webScript.sGetAFileLinkName, true);
+
 				// delete all files in download directory, we want to download all files from POSTDATE to TODATE
 				EmptyFolderOfAllFiles(webScript.sDownloadDirectory);
 			
@@ -448,7 +459,7 @@ namespace WebEcs
 					string sFileLink = fileItem.Value.ToString();
 					
 					// set up regular expression so file will be saved on download with correct file name or as a duplicate with windows appended number
-					string sRegExp = sFileName.Substring(0,sFileName.IndexOf("."));
+					string sRegExp = sFileName.Split('.')[0];
 					
 					WriteActivityFile("Attempting to download remittance file '" + sFileName + "'");
 					WriteCaptureFile("Attempting to download remittance file '" + sFileName + "'", 0);

@@ -110,13 +110,18 @@ public class AgentTests : IDisposable
 		}
 		Directory.CreateDirectory("Download");
 		File.WriteAllText("Download/stray.txt", "");
-		Run("<LOGINID>provider1</LOGINID><PASSWORD>secret</PASSWORD><TRANSMITMODE>4</TRANSMITMODE><POSTDATE>02272024</POSTDATE><TODATE>03012024</TODATE>");
+		CapitalMain main =Run("<LOGINID>provider1</LOGINID><PASSWORD>secret</PASSWORD><TRANSMITMODE>4</TRANSMITMODE><POSTDATE>02272024</POSTDATE><TODATE>03012024</TODATE>");
 		string[] saDownloaded = Directory.GetFiles("Download");
 		Array.Sort(saDownloaded);
 		Assert.Equal(new string[] { "A0228.835", "B0301.t01" }, Array.ConvertAll(saDownloaded, Read));
 		Assert.Contains("2 Files have now been downloaded", Read(WEB_ECS_CAPTURE_FILE));
 		Assert.Contains("ECS report file 'B0301.t01' downloaded", Read(WEB_ECS_ACTIVITY_FILE));
 		Assert.Contains("Finished Successfully", Read(WEB_ECS_CAPTURE_FILE));
+		// a transfer page without the get-a-file frame ends the download step with an error
+		CapitalMain mainWithoutFrame = new CapitalMain { webScript = main.webScript, ieDriver = new IeDriver() };
+		mainWithoutFrame.ieDriver.InitializeCaptureLog(mainWithoutFrame.XmlCaptureWriter);
+		Assert.False(mainWithoutFrame.DownloadRemittanceFiles());
+		Assert.StartsWith("1 Cannot complete file download", Read(WEB_ECS_ERROR_FILE));
 	}
 
 	[Fact]
