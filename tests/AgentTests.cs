@@ -110,7 +110,7 @@ public class AgentTests : IDisposable
 		}
 		Directory.CreateDirectory("Download");
 		File.WriteAllText("Download/stray.txt", "");
-		CapitalMain main =Run("<LOGINID>provider1</LOGINID><PASSWORD>secret</PASSWORD><TRANSMITMODE>4</TRANSMITMODE><POSTDATE>02272024</POSTDATE><TODATE>03012024</TODATE>");
+		CapitalMain main = Run("<LOGINID>provider1</LOGINID><PASSWORD>secret</PASSWORD><TRANSMITMODE>4</TRANSMITMODE><POSTDATE>02272024</POSTDATE><TODATE>03012024</TODATE>");
 		string[] saDownloaded = Directory.GetFiles("Download");
 		Array.Sort(saDownloaded);
 		Assert.Equal(new string[] { "A0228.835", "B0301.t01" }, Array.ConvertAll(saDownloaded, Read));
